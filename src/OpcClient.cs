@@ -32,8 +32,8 @@ namespace Com.TcPLC_UA
         private bool isReconnect = false;
         private ConnectParam _conParam;
         /// <summary>
-        /// Guards against a second reconnect task starting. It is set inside the task, not before
-        /// StartNew, so two calls that arrive close together can both pass the check.
+        /// Guards against a second reconnect task starting. It is set before StartNew and cleared
+        /// when the task ends.
         /// </summary>
         private bool _isReconnecting = false;
         private int publishingInterval = 100;
@@ -89,9 +89,9 @@ namespace Com.TcPLC_UA
             // A reconnect is already running, so this call is ignored.
             if (_isReconnecting)
                 return;
+            _isReconnecting = true;
             Task.Factory.StartNew(() =>
             {
-                _isReconnecting = true;
                 isReconnect = true;
                 try
                 {
