@@ -11,7 +11,6 @@ namespace Opc.Ua
     public static class StatusCodes
     {
         public const uint Good = 0;
-        public const uint BadCommunicationError = 0x80050000;
         public const uint BadConfigurationError = 0x80890000;
         public const uint BadUserAccessDenied = 0x801F0000;
         public const uint BadSessionIdInvalid = 0x80250000;
