@@ -28,6 +28,7 @@ while (!client.Connect)
 {
     Thread.Sleep(100);
 }
+Thread.Sleep(500); // 等第一次发布送来订阅项的当前值
 Console.WriteLine("temperature = {0}", OpcUaHelper.DataValueConvert<double>(client.ReadValue("ns=4;s=MAIN.temperature")));
 Console.WriteLine("positions = {0}", string.Join(", ", OpcUaHelper.DataValueConvertToArray<int>(client.ReadValue("ns=4;s=MAIN.positions"))));
 

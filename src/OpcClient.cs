@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Threading.Tasks;
 
 using System.Diagnostics;
@@ -36,6 +37,7 @@ namespace Com.TcPLC_UA
         /// when the task ends.
         /// </summary>
         private bool _isReconnecting = false;
+        private readonly object _reconnectLock = new object();
         private int publishingInterval = 100;
         private uint _connectTimeOut = 10000;//连接OPC超时时间
         #region Properties
@@ -52,9 +54,8 @@ namespace Com.TcPLC_UA
         /// </summary>
         public bool Connect
         {
-            // A null session always reads as disconnected. Otherwise the value is whatever the
-            // last keep-alive reported, and it stays false until the first good keep-alive arrives
-            // after a connect.
+            // A null session always reads as disconnected. Otherwise the value is set true by a
+            // successful ConnectServer and then follows whatever the last keep-alive reported.
             get
             {
                 if (mySession == null)
@@ -87,22 +88,34 @@ namespace Com.TcPLC_UA
         public void ReConnectServer()
         {
             // A reconnect is already running, so this call is ignored.
-            if (_isReconnecting)
-                return;
-            _isReconnecting = true;
+            lock (_reconnectLock)
+            {
+                if (_isReconnecting)
+                    return;
+                _isReconnecting = true;
+            }
             Task.Factory.StartNew(() =>
             {
                 isReconnect = true;
                 try
                 {
-                    // The old session and subscription are torn down before a new one is created.
-                    // Without this, Notification_KeepAlive would keep seeing a stale session.
-                    Disconnect();
-                    ConnectServer();
-                }
-                catch (Exception ex)
-                {
-                    Trace.Write("重新连接OPC UA 服务异常，原因：" + ex.Message, "error");
+                    // 服务仍不可达时会话已置空，不会再有心跳触发重连，所以每15秒重试，直到成功或被释放
+                    while (!disposedValue)
+                    {
+                        try
+                        {
+                            // The old session and subscription are torn down before a new one is created.
+                            // Without this, Notification_KeepAlive would keep seeing a stale session.
+                            Disconnect();
+                            ConnectServer();
+                            break;
+                        }
+                        catch (Exception ex)
+                        {
+                            Trace.Write("重新连接OPC UA 服务异常，原因：" + ex.Message, "error");
+                            Thread.Sleep(15000);
+                        }
+                    }
                 }
                 finally
                 {
@@ -120,11 +133,22 @@ namespace Com.TcPLC_UA
             try
             {
                 //获取服务器节点
-                DiscoveryClient client = DiscoveryClient.Create(myTargetURL);
-                EndpointDescriptionCollection endpoints = client.GetEndpoints(null);
-                // The first endpoint the server advertises is always used, whatever its security
-                // mode. An empty list throws here and surfaces as the wrapped discovery exception.
-                myEndpoint = endpoints[0];
+                using (DiscoveryClient client = DiscoveryClient.Create(myTargetURL))
+                {
+                    EndpointDescriptionCollection endpoints = client.GetEndpoints(null);
+                    // The first endpoint the server advertises is used, but with a user name or password
+                    // the most secure one is, so the credentials do not go out over an unsecured channel.
+                    // An empty list throws here and surfaces as the wrapped discovery exception.
+                    myEndpoint = endpoints[0];
+                    if (!string.IsNullOrEmpty(_conParam.UserName) || !string.IsNullOrEmpty(_conParam.Password))
+                    {
+                        foreach (EndpointDescription item in endpoints)
+                        {
+                            if (item.SecurityLevel > myEndpoint.SecurityLevel)
+                                myEndpoint = item;
+                        }
+                    }
+                }
             }
             catch (Exception ex)
             {
@@ -165,6 +189,7 @@ namespace Com.TcPLC_UA
 
                 // This is reached only when session creation, the subscription and the monitored
                 // items all succeed.
+                connect = true;
                 isReconnect = false;
             }
             catch (Exception ex)
@@ -329,8 +354,7 @@ namespace Com.TcPLC_UA
         /// <returns></returns>
         public DataValue ReadValue(string nodeId)
         {
-            // This check relies on the last keep-alive. Immediately after ConnectServer, Connect
-            // can still be false.
+            // This check relies on ConnectServer and the last keep-alive.
             if (!this.Connect)
                 throw new Exception("与OPC服务连接失败");
             return mySession.ReadValue(nodeId);

@@ -61,7 +61,7 @@ namespace Com.TcPLC_UA
                 List<string> ipAndDns = GetLocalIpAddressAndDns();
                 ushort keySize = 2048;
                 ushort lifetimeInMonths = 24;
-                ushort hashSizeInBits = 1;
+                ushort hashSizeInBits = 256;
 
                 // The certificate's domain list holds every local IPv4 address plus the host name.
                 CertificateFactory.CreateCertificate(myClientConfiguration.SecurityConfiguration.ApplicationCertificate.StoreType, myClientConfiguration.SecurityConfiguration.ApplicationCertificate.StorePath, myClientConfiguration.ApplicationUri, myClientConfiguration.ApplicationName, null, ipAndDns, keySize, lifetimeInMonths, hashSizeInBits);

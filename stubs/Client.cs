@@ -38,7 +38,7 @@ namespace Opc.Ua.Client
             string sessionName, uint sessionTimeout, UserIdentity identity, IList<string> preferredLocales)
         {
             PlcServer server = PlcServer.Find(endpoint.Description.EndpointUrl);
-            return new Session(server, server.OpenSession(identity));
+            return new Session(server, server.OpenSession(identity, endpoint.Description.SecurityMode));
         }
 
         public void AddSubscription(Subscription subscription)

@@ -1,4 +1,4 @@
-// Stand-in for the PLC's OPC UA server: reached by its URL inside this process, with one endpoint without security.
+// Stand-in for the PLC's OPC UA server: reached by its URL inside this process, with an endpoint without security for anonymous users and a secured one.
 using System;
 using System.Collections.Generic;
 
@@ -33,10 +33,12 @@ namespace Opc.Ua
                     : throw new ServiceResultException(StatusCodes.BadNotConnected, "no server at " + url);
         }
 
-        internal Guid OpenSession(UserIdentity identity)
+        internal Guid OpenSession(UserIdentity identity, MessageSecurityMode securityMode)
         {
             lock (this)
             {
+                if (securityMode == MessageSecurityMode.None && (identity.UserName != null || identity.Password != null))
+                    throw new ServiceResultException(StatusCodes.BadIdentityTokenRejected);
                 if (users.Count > 0 && (identity.UserName == null || !users.TryGetValue(identity.UserName, out string password) || password != identity.Password))
                     throw new ServiceResultException(StatusCodes.BadUserAccessDenied);
                 Guid id = Guid.NewGuid();

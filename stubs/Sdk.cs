@@ -13,6 +13,7 @@ namespace Opc.Ua
         public const uint Good = 0;
         public const uint BadConfigurationError = 0x80890000;
         public const uint BadUserAccessDenied = 0x801F0000;
+        public const uint BadIdentityTokenRejected = 0x80210000;
         public const uint BadSessionIdInvalid = 0x80250000;
         public const uint BadNodeIdUnknown = 0x80340000;
         public const uint BadTypeMismatch = 0x80740000;
@@ -107,14 +108,18 @@ namespace Opc.Ua
     public class StatusCodeCollection : List<StatusCode> { }
     public class DiagnosticInfoCollection : List<object> { }
 
+    public enum MessageSecurityMode { Invalid, None, Sign, SignAndEncrypt }
+
     public class EndpointDescription
     {
         public string EndpointUrl { get; set; }
+        public MessageSecurityMode SecurityMode { get; set; }
+        public byte SecurityLevel { get; set; }
     }
 
     public class EndpointDescriptionCollection : List<EndpointDescription> { }
 
-    public class DiscoveryClient
+    public class DiscoveryClient : IDisposable
     {
         private readonly Uri url;
         private DiscoveryClient(Uri url) { this.url = url; }
@@ -123,8 +128,14 @@ namespace Opc.Ua
         public EndpointDescriptionCollection GetEndpoints(IList<string> profileUris)
         {
             PlcServer server = PlcServer.Find(url.ToString());
-            return new EndpointDescriptionCollection { new EndpointDescription { EndpointUrl = server.Url } };
+            return new EndpointDescriptionCollection
+            {
+                new EndpointDescription { EndpointUrl = server.Url, SecurityMode = MessageSecurityMode.None, SecurityLevel = 0 },
+                new EndpointDescription { EndpointUrl = server.Url, SecurityMode = MessageSecurityMode.SignAndEncrypt, SecurityLevel = 3 },
+            };
         }
+
+        public void Dispose() { }
     }
 
     public class EndpointConfiguration
@@ -250,7 +261,8 @@ namespace Opc.Ua
             string subjectName, IList<string> domainNames, ushort keySize, ushort lifetimeInMonths, ushort hashSizeInBits)
         {
             using RSA key = RSA.Create(keySize);
-            HashAlgorithmName hash = hashSizeInBits > 384 ? HashAlgorithmName.SHA512 : hashSizeInBits > 256 ? HashAlgorithmName.SHA384 : HashAlgorithmName.SHA256;
+            HashAlgorithmName hash = hashSizeInBits > 384 ? HashAlgorithmName.SHA512 : hashSizeInBits > 256 ? HashAlgorithmName.SHA384
+                : hashSizeInBits > 160 ? HashAlgorithmName.SHA256 : HashAlgorithmName.SHA1;
             var request = new CertificateRequest(subjectName ?? "CN=" + applicationName, key, hash, RSASignaturePadding.Pkcs1);
             var names = new SubjectAlternativeNameBuilder();
             names.AddUri(new Uri(applicationUri));

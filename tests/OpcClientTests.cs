@@ -72,10 +72,14 @@ namespace Com.TcPLC_UA.Tests
         [Fact]
         public void AnonymousConnectStoresTheApplicationCertificate()
         {
-            Connected();
             using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-            store.Open(OpenFlags.ReadOnly);
-            Assert.Contains(store.Certificates.Cast<X509Certificate2>(), c => c.Subject == "CN=UA Client 1500" && c.HasPrivateKey);
+            store.Open(OpenFlags.ReadWrite);
+            store.RemoveRange(store.Certificates.Find(X509FindType.FindBySubjectDistinguishedName, "CN=UA Client 1500", false));
+            Connected();
+            X509Certificate2[] made = store.Certificates.Cast<X509Certificate2>()
+                .Where(c => c.Subject == "CN=UA Client 1500").ToArray();
+            Assert.Contains(made, c => c.HasPrivateKey);
+            Assert.All(made, c => Assert.Equal("sha256RSA", c.SignatureAlgorithm.FriendlyName));
         }
 
         [Fact]
@@ -155,6 +159,18 @@ namespace Com.TcPLC_UA.Tests
             Assert.True(WaitFor(() => client.Connect && !client.IsReConnect, 25000));
             Server.Set("ns=4;s=MAIN.counter", (short)5);
             Assert.True(WaitFor(() => Count("counter", (short)5) == 1));
+        }
+
+        [Fact]
+        public void KeepsRetryingWhileTheServerIsDown()
+        {
+            OpcClient client = Connected(counter);
+            Server.Stop();
+            client.ReConnectServer();
+            Assert.True(WaitFor(() => !client.Connect && client.IsReConnect));
+            Thread.Sleep(500);
+            Server.Start();
+            Assert.True(WaitFor(() => client.Connect && !client.IsReConnect, 25000));
         }
 
         [Fact]
