@@ -130,6 +130,8 @@ namespace Com.TcPLC_UA
         {
             Uri myTargetURL = new Uri(this._conParam.Url);
             EndpointDescription myEndpoint = null;
+            // A user login is sent when either the name or the password is non-empty.
+            bool userLogin = !string.IsNullOrEmpty(_conParam.UserName) || !string.IsNullOrEmpty(_conParam.Password);
             try
             {
                 //获取服务器节点
@@ -140,7 +142,7 @@ namespace Com.TcPLC_UA
                     // the most secure one is, so the credentials do not go out over an unsecured channel.
                     // An empty list throws here and surfaces as the wrapped discovery exception.
                     myEndpoint = endpoints[0];
-                    if (!string.IsNullOrEmpty(_conParam.UserName) || !string.IsNullOrEmpty(_conParam.Password))
+                    if (userLogin)
                     {
                         foreach (EndpointDescription item in endpoints)
                         {
@@ -165,9 +167,8 @@ namespace Com.TcPLC_UA
                 string mySessionName = "MySession";
                 //接入身份认证方式，如密码或用户名
                 UserIdentity identity;
-                // A user login is sent when either the name or the password is non-empty.
-                // Anonymous identity is used only when both are null or empty.
-                if (!string.IsNullOrEmpty(_conParam.UserName) || !string.IsNullOrEmpty(_conParam.Password))
+                // Anonymous identity is used only when both the name and the password are null or empty.
+                if (userLogin)
                 {
                     identity = new UserIdentity(_conParam.UserName, _conParam.Password);
                 }
